@@ -14,14 +14,16 @@ using Xunit;
 
 public class ModuleTests
 {
+    static readonly string moduleFolder = Path.Combine("Modules", "WarCooldown");
+
     // Loads the module, as the example does, in a new game folder whose Settings.xml has the given
     // fields changed.
     static Program load(params (string field, string value)[] settings)
     {
         var root = Directory.CreateTempSubdirectory().FullName;
-        var module = Path.Combine(root, "Modules", "WarCooldown");
+        var module = Path.Combine(root, moduleFolder);
         Directory.CreateDirectory(module);
-        foreach (var file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "Modules", "WarCooldown")))
+        foreach (var file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, moduleFolder)))
             File.Copy(file, Path.Combine(module, Path.GetFileName(file)));
         var path = Path.Combine(module, "Settings.xml");
         var xml = XDocument.Load(path);
@@ -36,7 +38,7 @@ public class ModuleTests
 
     static string[] play(Program game, params string[] commands) => commands.Select(game.run).ToArray();
 
-    static string[] logs() => Directory.GetFiles(Path.Combine("Modules", "WarCooldown", "logs")).Select(Path.GetFileName).ToArray();
+    static string[] logs() => Directory.GetFiles(Path.Combine(moduleFolder, "logs")).Select(Path.GetFileName).ToArray();
 
     [Fact]
     public void moduleLoadReadsSettingsOrFallsBackToDefaults()
@@ -44,11 +46,11 @@ public class ModuleTests
         load(("warCooldownInDays", "7"));
         Assert.Equal(7, SubModule.settings.warCooldownInDays);
 
-        File.WriteAllText(Path.Combine("Modules", "WarCooldown", "Settings.xml"), "<Settings><warCooldownInDays>");
+        File.WriteAllText(Path.Combine(moduleFolder, "Settings.xml"), "<Settings><warCooldownInDays>");
         new Program();
         Assert.Equal(30, SubModule.settings.warCooldownInDays);
 
-        File.Delete(Path.Combine("Modules", "WarCooldown", "Settings.xml"));
+        File.Delete(Path.Combine(moduleFolder, "Settings.xml"));
         new Program();
         Assert.Equal(30, SubModule.settings.warCooldownInDays);
         Assert.Equal(new[] { "log1.txt", "log2.txt", "log3.txt" }, logs().OrderBy(name => name));
@@ -85,7 +87,7 @@ public class ModuleTests
     {
         var game = load(("doStartWarCooldownsForOldSaves", "true"), ("warCooldownInDays", "1"));
         play(game, "kingdom A", "kingdom B", "kingdom C", "war A B", "start");
-        Assert.Contains("A made peace with B", File.ReadAllText(Path.Combine("Modules", "WarCooldown", "logs", "log1.txt")));
+        Assert.Contains("A made peace with B", File.ReadAllText(Path.Combine(moduleFolder, "logs", "log1.txt")));
         Assert.Equal(new[] { "A and B are at peace", "B and C are at peace" }, play(game, "war A B", "war B C"));
         // Once the cooldowns are gone, a loaded campaign gets none again.
         play(game, "day 1", "save", "load");
