@@ -225,7 +225,7 @@ namespace WarCooldown
         private void initSaveData()
         {
 
-            // called once after creating a warcampaignbehavior
+            // called once after creating a WarCooldownBehavior
             // starts war cooldowns for all factions if the config allows it and the save is old
             // in addition to that makes peace between kingdoms that got a new cooldown and are at war
             if (!alreadySaved)
@@ -235,15 +235,15 @@ namespace WarCooldown
                     Campaign campaignInstance = (Campaign)SubModule.currentGame.GameType;
                     if (campaignInstance != null)
                     {
-                        var kindgomsList = campaignInstance.Kingdoms;
-                        for (int i = 0; i < kindgomsList.Count; i++)
+                        var kingdomsList = campaignInstance.Kingdoms;
+                        for (int i = 0; i < kingdomsList.Count; i++)
                         {
                             // j starts at i + 1, so each unordered kingdom pair is handled once
                             // and no kingdom is paired with itself.
-                            for (int j = i + 1; j < kindgomsList.Count; j++)
+                            for (int j = i + 1; j < kingdomsList.Count; j++)
                             {
-                                Kingdom kingdom1 = kindgomsList[i];
-                                Kingdom kingdom2 = kindgomsList[j];
+                                Kingdom kingdom1 = kingdomsList[i];
+                                Kingdom kingdom2 = kingdomsList[j];
 
                                 if (kingdom1 != null && kingdom2 != null && kingdom1.Name != null && kingdom2.Name != null && !kingdom1.Name.Equals(kingdom2.Name))
                                 {
